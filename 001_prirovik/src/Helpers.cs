@@ -52,7 +52,7 @@ namespace prirovik {
 
         // return ordered list of file folders
         // ex: /folder1/folder2/file.txt --> [/, /folder1/, /folder1/folder2/]
-        public static IList<string> GetAllFoldersFromSinglePath(string path) {
+        public static IList<string> GetAllFoldersFromSinglePath(this string path) {
             // The path is assumed to start with '/', so element zero is empty and the last element
             // is the file name, both skipped by the loop.
             string[] splitted = path.Split('/');

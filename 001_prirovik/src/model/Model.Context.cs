@@ -144,7 +144,7 @@ namespace prirovik.model
             var coptions = utils.Config.Get(configName, false);
 			// The metadata paths must match the embedded resource names of the model, or the
 			// context cannot load its mapping.
-			var connectionstr = new System.Data.EntityClient.EntityConnectionStringBuilder() {
+			var connectionstr = new System.Data.Entity.Core.EntityClient.EntityConnectionStringBuilder() {
                 Provider = coptions.GetText("db/provider"),
                 ProviderConnectionString = coptions.GetText("db/connection-string"),
                 Metadata = "res://*/model.Model.csdl" 

@@ -53,7 +53,7 @@ namespace prirovik.model
 			var operation = this.operation( path );
 			operation.revision = new FileRevision {
 				File = operation.latest?.File ?? _db.File.Create(path),
-				Type = operation.latest.Exist() ? ChangeType.EDIT : ChangeType.ADD
+				Type = operation.latest.Exist() ? ChangeType.UPDATE : ChangeType.ADD
 			};
 			operation.astream = astream;
 			// Keeps the replaced content, null for a new file, so that it can be compared with the
@@ -151,7 +151,7 @@ namespace prirovik.model
 				// add operation
 				operation.revision = new FileRevision {
 					File = operation.latest?.File ?? _db.File.Create(folder),
-					Type = operation.latest.Exist() ? ChangeType.EDIT : ChangeType.ADD
+					Type = operation.latest.Exist() ? ChangeType.UPDATE : ChangeType.ADD
 				};
 			});
 		}
@@ -160,9 +160,9 @@ namespace prirovik.model
 			var branch = _db.Branch.Get (source.BranchID);
 
 			// Current files under the target, used to skip copies whose content is already there.
-			var to_update = _db.Latest.AllNested (_branch, path, include_deleted: false)
+			var to_update = _db.Latest.AllNested (_branch, path, skip_removed: false)
 				.ToDictionary (e => e.File.path);
-			_db.Revision.AllNestedOptimized (branch, source.GetPath (), source.CommitID, include_rename_and_deletes: true)
+			_db.Revision.AllNestedOptimized (branch, source.GetPath (), source.CommitID, skip_removed: true)
 				.ForEach (copy => {
 					// Replace swaps every occurrence of the source path, not only the prefix, so a
 					// repeated segment deeper in a path is changed as well.

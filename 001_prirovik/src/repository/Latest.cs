@@ -5,7 +5,6 @@ using System.Linq.Expressions;
 using prirovik.model;
 using prirovik.utils;
 using prirovik.utils.db;
-using prirovik.utils.collections;
 using System.Collections.Generic;
 
 namespace prirovik.repository
@@ -83,20 +82,20 @@ namespace prirovik.repository
         /// </summary>
         public static IQueryable<FileRevision> SkipRemoved(this IQueryable<FileRevision> self)
         {
-            return self.Where(e => e.type != (int)FileRevisionType.Removed 
-                && e.type != (int)FileRevisionType.RemovedInverted);
+            return self.Where(e => e.type != (int)ChangeType.DELETE 
+                && e.type != (int)ChangeType.RENAMED);
         }
 
         public static IQueryable<LatestRevision> SkipRemoved(this IQueryable<LatestRevision> self)
         {
-            return self.Where(e => e.FileRevision.type != (int)FileRevisionType.Removed
-                && e.FileRevision.type != (int)FileRevisionType.RemovedInverted);
+            return self.Where(e => e.FileRevision.type != (int)ChangeType.DELETE
+                && e.FileRevision.type != (int)ChangeType.RENAMED);
         }
 
         public static bool IsRemoved(this FileRevision self)
         {
-            return self.type == (int)FileRevisionType.Removed
-                || self.type == (int)FileRevisionType.RemovedInverted;
+            return self.type == (int)ChangeType.DELETE
+                || self.type == (int)ChangeType.RENAMED;
         }
 
         /// <summary>

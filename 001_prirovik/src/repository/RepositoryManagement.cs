@@ -7,6 +7,9 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace prirovik.repository {
+    // Here, so that Branch, Commit and File name the model types, not those of namespace prirovik.
+    using prirovik.model;
+
     internal class BranchManagement : RepositoryManagement {
 
         public Branch TryGet(int branch_id) {

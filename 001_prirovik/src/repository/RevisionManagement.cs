@@ -5,6 +5,9 @@ using prirovik.model;
 using prirovik.utils;
 
 namespace prirovik.repository {
+    // Here, so that Branch, Commit and File name the model types, not those of namespace prirovik.
+    using prirovik.model;
+
     /// <summary>
     /// Resolves file revisions on a branch, either at a given commit or at the branch head. A
     /// commit_id of 0 always means the branch head.

@@ -1,9 +1,10 @@
 using prirovik.utils.db.impl;
 using prirovik.utils.db.impl.mssql;
 using System.Data;
-using System.Data.Objects.DataClasses;
+using System.Data.Entity.Core;
+using System.Data.Entity.Core.Objects.DataClasses;
 using System.Data.Common;
-using System.Data.EntityClient;
+using System.Data.Entity.Core.EntityClient;
 using System.Data.SqlClient;
 using System.IO;
 
