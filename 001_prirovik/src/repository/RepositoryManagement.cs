@@ -86,14 +86,13 @@ namespace prirovik.repository {
         }
 
         /// <summary>
-        /// LockBranch returns a positive count only when the lock was taken; the entity is then
-        /// reloaded to pick up the lock fields written in the database.
+        /// LockBranch returns a positive count only when the lock was taken; the entity is reloaded
+        /// either way, so its lock fields are the database's: this lock, or the one in force.
         /// </summary>
         public void Lock(Branch branch, int lock_timeout, int user_id) {
             int d = _context.LockBranch(branch.id, user_id, lock_timeout);
-            if (d > 0)
-                _context.Entry(branch).Reload();
-            else
+            _context.Entry(branch).Reload();
+            if (d <= 0)
                 throw new BranchLockedException(branch.lock_release_date.Value, branch.lock_user_id.Value);
         }
         /// <summary>
