@@ -103,7 +103,8 @@ namespace prirovik.repository {
                     select e,
                     revision.only_folders.HasValue, q => q.Where(e => e.File.is_directory == revision.only_folders.Value))
                 group e by e.file_id into e
-                select e.OrderByDescending(r => r.commit_id).FirstOrDefault(),
+                from r in e where r.commit_id == e.Max(x => x.commit_id)
+                select r,
                 skip_removed, q => q.SkipRemoved()
             ).ToList();
         }
@@ -127,7 +128,8 @@ namespace prirovik.repository {
                         select e) on a.commit_id equals r.commit_id
                     select r)
                 group e by e.file_id into e
-                select e.OrderByDescending(r => r.commit_id).FirstOrDefault(),
+                from r in e where r.commit_id == e.Max(x => x.commit_id)
+                select r,
                 skip_removed, q => q.SkipRemoved()
             ).ToList();
         }
