@@ -58,7 +58,7 @@ namespace prirovik {
             }
         }
         /// <summary>
-        /// Only directory revisions are accepted; Name is never set here.
+        /// Only directory revisions are accepted; Name is the last part of Path ("" for the root).
         /// </summary>
         internal Folder(model.FileRevision revision) {
             if (!revision.File.is_directory)
@@ -68,6 +68,7 @@ namespace prirovik {
             Id = revision.file_id;
             RevisionID = revision.id;
             Path = revision.File.path;
+            Name = FileUtils.GetFileName(Path);
             Date = revision.Commit.date;
             CommitId = revision.commit_id;
             UserName = revision.Commit.User.UserName;

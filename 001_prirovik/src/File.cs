@@ -40,6 +40,7 @@ namespace prirovik
             Id = revision.file_id;
             RevisionID = revision.id;
             Path = revision.File.path;
+            Name = utils.FileUtils.GetFileName( Path );
             Date = revision.Commit.date;
             CommitId = revision.commit_id;
             UserName = revision.Commit.User.UserName;

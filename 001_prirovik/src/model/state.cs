@@ -157,6 +157,7 @@ namespace prirovik.model
 		}
 
 		public void CopyFolder( Source source, string path ) {
+			AddFolder (FileUtils.GetDirectoryName (path).EnsureFolder ());
 			var branch = _db.Branch.Get (source.BranchID);
 
 			// Current files under the target, used to skip copies whose content is already there.
@@ -189,6 +190,7 @@ namespace prirovik.model
 
 		/** Rename folder and obsucure all direct and nested folders and files. */
 		public void RenameFolder( string source, string target ) {
+			AddFolder (FileUtils.GetDirectoryName (target).EnsureFolder ());
             var to_update = _db.Latest.AllNested( _branch, target, false ).ToDictionary( e => e.File.path );
 			_db.Latest.AllNested (_branch, source, true).ForEach(l_renamed => {
 				var op_renamed = this.operation (l_renamed);
