@@ -43,9 +43,8 @@ namespace prirovik.dbfscmd
             }
             else // save single file
             {
-                // A single file is always fetched by commit_id, so with --branch this is called
-                // with -1.
-                File file = prirovik.GetFile(commit_id, virtual_path);
+                // A single file comes from the commit, or with --branch from the branch's head.
+                File file = commit_id != -1 ? prirovik.GetFile(commit_id, virtual_path) : prirovik.GetFile(branch_name, virtual_path);
                 var filename = real_path;
                 // A real path ending in '/' is treated as a folder, and the stored file name is
                 // kept.

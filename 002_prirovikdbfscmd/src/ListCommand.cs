@@ -81,7 +81,6 @@ namespace prirovik.dbfscmd
             if (_commit_id != null && !String.IsNullOrEmpty(_branch))
                 throw new ConsoleHelpAsException("--commit and --branch cannot appear both at the same time");
 
-            // _ext is only validated here; the listing itself never filters by it.
             if (!_is_files && !String.IsNullOrEmpty(_ext))
                 throw new ConsoleHelpAsException("extension filtering works only for files");
         }
@@ -99,6 +98,7 @@ namespace prirovik.dbfscmd
         {
             foreach (var file in files)
             {
+                if (!String.IsNullOrEmpty(_ext) && file.Extension != _ext) continue;
                 Console.WriteLine(file.Path);
             }
         }

@@ -50,9 +50,9 @@ namespace prirovik.dbfscmd
 
                 // A trailing '/' marks a folder path, the same convention as commit and checkout.
                 if (virtual_path.EndsWith("/"))
-                    log = prirovik.GetLogForFolder(virtual_path, m_branch, m_max_count);
+                    log = prirovik.GetLogForFolder(virtual_path, m_branch, max_count: m_max_count);
                 else
-                    log = prirovik.GetLogForFile(virtual_path, m_branch, m_max_count);
+                    log = prirovik.GetLogForFile(virtual_path, m_branch, max_count: m_max_count);
             }
 
             m_printLog(log.ToList());

@@ -40,10 +40,12 @@ namespace prirovik.utils
 		}
 
 		/// <summary>
-		/// Writes the whole stream to the file, replacing it, and disposes the stream.
+		/// Writes the whole stream to the file, replacing it, and disposes the stream. A missing folder
+		/// of the file is made.
 		/// </summary>
 		public static void SaveToFile(this Stream stream, string filename)
 		{
+			CreateDir(Path.GetDirectoryName(Path.GetFullPath(filename)));
 			using (stream)
 			using (var file = System.IO.File.Create(filename))
 				SaveToStream(stream, file);

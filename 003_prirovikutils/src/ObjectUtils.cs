@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace prirovik.utils
 {
@@ -8,7 +9,7 @@ namespace prirovik.utils
 		/// then(source) when the condition holds, otherwise source itself; keeps optional query steps
 		/// inline.
 		/// </summary>
-		public static T If<T>(this T source, bool condition, Func<T, T> then)
+		public static IQueryable<T> If<T>(this IQueryable<T> source, bool condition, Func<IQueryable<T>, IQueryable<T>> then)
 		{
 			return condition ? then(source) : source;
 		}

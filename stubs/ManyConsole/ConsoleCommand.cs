@@ -90,7 +90,7 @@ namespace ManyConsole
                 if (!_given.Contains(prototype))
                     throw new ConsoleHelpAsException("Missing option: " + prototype);
             if (AdditionalArgumentsCount.HasValue && remaining.Length != AdditionalArgumentsCount.Value)
-                throw new ConsoleHelpAsException(string.Format("Invalid number of arguments-- expected {0} more, got {1}.",
+                throw new ConsoleHelpAsException(string.Format("Wrong number of arguments: expected {0}, got {1}.",
                     AdditionalArgumentsCount.Value, remaining.Length));
             return remaining;
         }

@@ -3,8 +3,9 @@
 // their SSDL <CommandText> through FunctionCommand, which also fills output parameters. It mends two
 // mismatches between System.Data.SQLite.EF6 1.0.115.5 and System.Data.SQLite 2.0.4: the manifest is
 // built without the connection-string parser that 2.0.4 no longer has, and the DML's
-// last_rows_affected() (a function of the old native library only) becomes SQLite's changes(); and
-// CHARINDEX, which its SQL uses, is registered for every connection.
+// last_rows_affected() (a function of the old native library only) becomes SQLite's changes(); an
+// OFFSET without LIMIT (Skip without Take), which SQLite refuses, gets LIMIT -1; and CHARINDEX, which
+// its SQL uses, is registered for every connection.
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -15,6 +16,7 @@ using System.Data.SQLite;
 using System.Data.SQLite.EF6;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using System.Xml;
 
 namespace SqlServerStandIn
@@ -40,7 +42,8 @@ namespace SqlServerStandIn
                 return CreateCommandDefinition(new FunctionCommand(function.EdmFunction));
 
             var command = _sqlite.CreateCommandDefinition(manifest, commandTree).CreateCommand();
-            command.CommandText = command.CommandText.Replace("last_rows_affected()", "changes()");
+            command.CommandText = Regex.Replace(command.CommandText.Replace("last_rows_affected()", "changes()"),
+                @"(?<!LIMIT \S+) OFFSET ", " LIMIT -1 OFFSET ");
             return CreateCommandDefinition(command);
         }
 

@@ -159,13 +159,14 @@ namespace prirovik.repository {
         }
 
         /// <summary>
-        /// Zero for start or max_count means no skip or no limit; no ordering is applied, so paging
-        /// follows the database's row order.
+        /// Zero for start or max_count means no skip or no limit; commits come newest first, so
+        /// start skips the latest ones.
         /// </summary>
         public List<Commit> List(int branch_id, int start = 0, int max_count = 0) {
             return _context.BranchCommits
                 .Where(e => e.branch_id == branch_id)
                 .Select(e => e.Commit)
+                .OrderByDescending(e => e.id)
                 .If(start != 0, e => e.Skip(start))
                 .If(max_count != 0, e => e.Take(max_count))
                 .ToList();
@@ -179,6 +180,7 @@ namespace prirovik.repository {
             var commits = _context.BranchCommits.Where(e => e.branch_id == branch_id).Select(e => e.Commit);
             var revisions = _context.FileRevisions.Where(e => e.File.path == path);
             return commits.Join(revisions, e => e.id, e => e.commit_id, (entity, revision) => entity)
+                .OrderByDescending(e => e.id)
                 .If(start != 0, e => e.Skip(start))
                 .If(max_count != 0, e => e.Take(max_count))
                 .ToList<Commit>();
