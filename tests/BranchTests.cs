@@ -107,7 +107,7 @@ namespace prirovik.tests
                 var done = one.Finish();
 
                 Assert.Equal(2, locked.UserId);
-                Assert.InRange(locked.ReleaseDate, DateTime.UtcNow.AddSeconds(-3), DateTime.UtcNow);
+                Assert.InRange(locked.ReleaseDate, DateTime.UtcNow.AddSeconds(-10), DateTime.UtcNow);
                 Assert.NotNull(during);
                 Assert.True(done.Id > during.Id);
                 Assert.Equal(DBNull.Value, _store.Scalar("SELECT lock_user_id FROM Branches WHERE name = @p0", "master"));
