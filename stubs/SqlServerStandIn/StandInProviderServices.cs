@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.Entity.Core.Common;
 using System.Data.Entity.Core.Common.CommandTrees;
-using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.SQLite;
 using System.Data.SQLite.EF6;
 using System.Reflection;
@@ -55,14 +54,6 @@ namespace SqlServerStandIn
         protected override DbProviderManifest GetDbProviderManifest(string manifestToken)
         {
             return _manifest.Value;
-        }
-
-        protected override void SetDbParameterValue(DbParameter parameter, TypeUsage parameterType, object value)
-        {
-            if (parameter is FunctionCommand.Parameter)
-                parameter.Value = value;
-            else
-                _sqlite.SetParameterValue(parameter, parameterType, value);
         }
 
         /// <summary>
