@@ -112,6 +112,7 @@ namespace prirovik.tests
         [Fact]
         public void Commit_renames_a_file_moves_it_into_a_folder_and_renames_a_folder_with_its_content()
         {
+            _store.Local("src/sub/docs/d.txt", "d");
             Commit("--add=" + _src, "--path=/docs");
             Assert.Contains(" 2 files changed", Commit("--move=/docs/a.txt::/docs/renamed.txt").output);
             Commit("--move=/docs/renamed.txt::/other/");
@@ -120,6 +121,7 @@ namespace prirovik.tests
             var prirovik = new PRIROVIK();
             Assert.Equal("a", Text("master", "/other/renamed.txt"));
             Assert.Equal("c", Text("master", "/manual/sub/c.txt"));
+            Assert.Equal("d", Text("master", "/manual/sub/docs/d.txt"));
             Assert.Equal(new[] { "/manual/", "/other/" }, prirovik.GetFoldersList("master", "/").Select(f => f.Path).OrderBy(p => p));
             Assert.False(prirovik.FolderExists("master", "/docs/"));
             Assert.False(prirovik.FileExists("master", "/docs/a.txt"));
@@ -147,6 +149,7 @@ namespace prirovik.tests
             {
                 session.AddFile("/docs/a.txt", path => Bytes("a"));
                 session.AddFile("/docs/sub/c.txt", path => Bytes("c"));
+                session.AddFile("/docs/sub/docs/d.txt", path => Bytes("d"));
                 session.AddFolder("/empty/deep");
                 session.Finish();
             }
@@ -154,6 +157,7 @@ namespace prirovik.tests
             {
                 session.RemoveFile("/docs/a.txt");
                 session.AddFile("/docs/sub/c.txt", path => Bytes("c2"));
+                session.RemoveFolder("/empty/");
                 session.Finish();
             }
             using (var session = _prirovik.StartCommit("copies", "alice", "master"))
@@ -161,6 +165,7 @@ namespace prirovik.tests
                 session.CopyFileTo(session.Source(_prirovik.GetFile(2, "/docs/sub/c.txt")), "/x/");
                 session.CopyFolderTo(session.Source(_prirovik.GetFolder(2, "/docs/sub/")), "/y/");
                 session.CopyFolder(session.Source("/docs/", 3), "/z/");
+                session.CopyFolder(session.Source("/empty/", 2), "/empty/");
                 Assert.NotNull(session.Finish());
             }
 
@@ -168,6 +173,7 @@ namespace prirovik.tests
             Assert.Equal("c", Text("master", "/x/c.txt"));
             Assert.Equal("c", Text("master", "/y/sub/c.txt"));
             Assert.Equal("c2", Text("master", "/z/sub/c.txt"));
+            Assert.Equal("d", Text("master", "/z/sub/docs/d.txt"));
             Assert.False(_prirovik.FileExists("master", "/z/a.txt"));
             Assert.Equal(new[] { "/docs/", "/empty/", "/x/", "/y/", "/z/" },
                 _prirovik.GetFoldersList("master", "/").Select(f => f.Path).OrderBy(p => p));

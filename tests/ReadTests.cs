@@ -167,6 +167,8 @@ namespace prirovik.tests
             Assert.Equal(3, _prirovik.GetFile("master", "/docs/a.txt").CommitId);
             Assert.Equal(2, _prirovik.GetFile(2, "/docs/a.txt").CommitId);
             Assert.Equal("sub", _prirovik.GetFolder(2, "/docs/sub/").Name);
+            Assert.Equal("/docs/sub/", _prirovik.GetFolder(2, "/docs/sub").Path);
+            Assert.Equal("/docs/sub/", _prirovik.GetFolder("master", "/docs/sub").Path);
             Assert.False(_prirovik.FileExists("master", "/docs/b.txt"));
             Assert.True(_prirovik.FileExists(2, "/docs/b.txt"));
             Assert.True(_prirovik.FolderExists("dev", "/docs/sub"));

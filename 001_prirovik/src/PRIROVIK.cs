@@ -162,7 +162,7 @@ namespace prirovik
         {
             directory.ThrowIfNull( "directory" );
             var branch = _db.Branch.Get( branch_name );
-            var revision = _db.Revision.TryGetOptimized( branch, directory );
+            var revision = _db.Revision.TryGetOptimized( branch, directory.EnsureFolder() );
             // A removed revision is treated the same as a missing one.
             if ( revision == null || revision.IsRemoved() )
                 throw new RevisionNotFoundException( directory, branch.latest_commit_id );
@@ -173,7 +173,7 @@ namespace prirovik
         {
             directory.ThrowIfNull( "directory" );
             var branch = _db.Branch.GetByCommitId( commit_id );
-            var revision = _db.Revision.TryGetOptimized( branch, directory, commit_id );
+            var revision = _db.Revision.TryGetOptimized( branch, directory.EnsureFolder(), commit_id );
             if ( revision == null || revision.IsRemoved() )
                 throw new RevisionNotFoundException( directory, commit_id );
             return new Folder( revision );
@@ -183,7 +183,7 @@ namespace prirovik
         {
             path.ThrowIfNull( "path" );
             var branch = _db.Branch.Get( branch_name );
-            // Unlike GetFolder, the path is normalised to folder form here.
+            // As in GetFolder, the path is normalised to folder form here.
             return _db.Revision.Exists( branch.id, path.EnsureFolder() );
         }
 

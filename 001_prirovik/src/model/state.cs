@@ -165,9 +165,8 @@ namespace prirovik.model
 				.ToDictionary (e => e.File.path);
 			_db.Revision.AllNestedOptimized (branch, source.GetPath (), source.CommitID, skip_removed: true)
 				.ForEach (copy => {
-					// Replace swaps every occurrence of the source path, not only the prefix, so a
-					// repeated segment deeper in a path is changed as well.
-					var new_path = copy.File.path.Replace (source.GetPath (), path);
+					// Only the source prefix is swapped, so a repeated segment deeper in a path stays.
+					var new_path = copy.File.path.MovePath (source.GetPath (), path);
 					LatestRevision latest = null;
 					to_update.TryGetValue (new_path, out latest);
 
@@ -175,6 +174,7 @@ namespace prirovik.model
 
 					// don't allow copies to intersect
 					if (latest != null 
+						&& !latest.FileRevision.IsRemoved()
 						&& copy.blob_id == latest.FileRevision.blob_id)
 						return;
 
@@ -197,8 +197,8 @@ namespace prirovik.model
 				if (op_renamed.revision != null)
 					throw new NotImplementedException ("simultaneous operations");
 				
-				// Same rule: every occurrence of source in the path is replaced.
-				var new_path = l_renamed.File.path.Replace(source, target);
+				// Same rule: only the source prefix of the path is replaced.
+				var new_path = l_renamed.File.path.MovePath(source, target);
 				LatestRevision l_replacing = null;
 				to_update.TryGetValue (new_path, out l_replacing);
 				
