@@ -42,6 +42,16 @@ namespace prirovik.tests
 
         private static Stream Bytes(string text) => new MemoryStream(Encoding.UTF8.GetBytes(text));
 
+        private static void Chattr(string flag, string path)
+        {
+            var chattr = new System.Diagnostics.ProcessStartInfo("chattr") { ArgumentList = { flag, path } };
+            using (var process = System.Diagnostics.Process.Start(chattr))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+
         [Fact]
         public void Commit_adds_a_local_folder_with_or_without_its_subfolders()
         {
@@ -54,6 +64,21 @@ namespace prirovik.tests
 
             Assert.Contains(" 2 files changed", Commit("--add=" + _src, "--path=/flat", "--no-recursion").output);
             Assert.False(new PRIROVIK().FolderExists("master", "/flat/sub/"));
+
+            // a read-only file (immutable, since root may write any file) is read, not opened to write
+            var locked = _store.Local("locked/ro.txt", "ro");
+            Chattr("+i", locked);
+            try
+            {
+                Assert.Contains(" 1 file changed", Commit("--add=" + Path.GetDirectoryName(locked), "--path=/locked").output);
+                Assert.Contains(" 1 file changed", Commit("--add=" + locked, "--path=/ro.txt").output);
+            }
+            finally
+            {
+                Chattr("-i", locked);
+            }
+            Assert.Equal("ro", Text("master", "/locked/ro.txt"));
+            Assert.Equal("ro", Text("master", "/ro.txt"));
         }
 
         [Fact]

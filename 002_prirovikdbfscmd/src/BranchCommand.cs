@@ -45,8 +45,9 @@ namespace prirovik.dbfscmd
             else
             {
                 string name = remainingArguments[0];
-                // Creating a branch needs both a name and a start point; passing only a name
-                // throws an index error here.
+                // Creating a branch needs both a name and a start point.
+                if (remainingArguments.Length < 2)
+                    throw new ConsoleHelpAsException("two arguments required: <branch-name> <start-point>");
                 string start_point = remainingArguments[1];
                 _print(prirovik.CreateBranch(name, _user, start_point));
             }

@@ -252,7 +252,7 @@ namespace prirovik.dbfscmd
         private void m_add(string real_path, string virtual_path)
         {
             if (System.IO.File.Exists(real_path))
-                m_commit.AddFile(virtual_path, path => new FileStream(real_path, FileMode.Open));
+                m_commit.AddFile(virtual_path, path => new FileStream(real_path, FileMode.Open, FileAccess.Read));
             else if (Directory.Exists(real_path))
                 m_commit.AddFilesFromDirectory(real_path, virtual_path, _recursion);
             else

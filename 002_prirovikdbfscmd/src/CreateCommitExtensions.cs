@@ -34,7 +34,7 @@ namespace prirovik.dbfscmd
         private static Func<string, Stream> GetFileContentLoader(string filename)
         {
             // The loader ignores its path argument and always opens the captured local file.
-            return path => new FileStream(filename, FileMode.Open);
+            return path => new FileStream(filename, FileMode.Open, FileAccess.Read);
         }
     }
 }
