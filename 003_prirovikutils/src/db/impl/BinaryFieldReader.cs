@@ -27,11 +27,20 @@ namespace prirovik.utils.db.impl
 			param.Value = key;
 			_cmd.Parameters.Add(param);
 			_reader = _cmd.ExecuteReader(CommandBehavior.SequentialAccess);
-			// If no row matches, Read returns false and the GetBytes call below throws.
-			_reader.Read();
-			// A null buffer makes GetBytes return the total length. The cast to int limits Size to
-			// values under 2 GB.
-			Size = (int)_reader.GetBytes(0, 0, null, 0, 0);
+			try
+			{
+				// If no row matches, Read returns false and the GetBytes call below throws; the
+				// reader and the command are then disposed here, as no caller gets them.
+				_reader.Read();
+				// A null buffer makes GetBytes return the total length. The cast to int limits Size to
+				// values under 2 GB.
+				Size = (int)_reader.GetBytes(0, 0, null, 0, 0);
+			}
+			catch
+			{
+				Dispose();
+				throw;
+			}
 		}
 
 		public virtual int Size
