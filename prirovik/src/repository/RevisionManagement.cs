@@ -65,17 +65,16 @@ namespace prirovik.repository {
         /// A removal revision is returned as it is, not filtered out.
         /// </summary>
         public FileRevision TryGet(int branch_id, string path, int commit_id = 0) {
-            var revision = new{branch_id, path, commit_id};
             return (
                 from e in (
                     from a in ObjectUtils.If(
                         from e in _context.BranchCommits
-                        where e.branch_id == revision.branch_id
+                        where e.branch_id == branch_id
                         select e,
-                        ! (revision.commit_id == 0), q => q.Where(e => e.commit_id <= revision.commit_id))
+                        commit_id != 0, q => q.Where(e => e.commit_id <= commit_id))
                     join r in (
                         from e in _context.FileRevisions
-                        where e.File.path == revision.path
+                        where e.File.path == path
                         select e) on a.commit_id equals r.commit_id
                     select r)
                 orderby e.commit_id descending
@@ -88,22 +87,21 @@ namespace prirovik.repository {
         /// commit is kept. Removed files stay in the result unless skip_removed is set.
         /// </summary>
         public List<FileRevision> List(int branch_id, string directory, int commit_id = 0, bool? only_folders = null, bool skip_removed = false) {
-            var revision = new{branch_id, directory, commit_id, only_folders};
             return ObjectUtils.If(
                 from e in ObjectUtils.If(
                     from e in (
                         from a in ObjectUtils.If(
                             from e in _context.BranchCommits
-                            where e.branch_id == revision.branch_id
+                            where e.branch_id == branch_id
                             select e,
-                            ! (revision.commit_id == 0), q => q.Where(e => e.commit_id <= revision.commit_id))
+                            commit_id != 0, q => q.Where(e => e.commit_id <= commit_id))
                         join r in _context.FileRevisions on a.commit_id equals r.commit_id
                         select r)
-                    where e.File.folder == revision.directory
+                    where e.File.folder == directory
                     select e,
-                    revision.only_folders.HasValue, q => q.Where(e => e.File.is_directory == revision.only_folders.Value))
-                group e by e.file_id into e
-                from r in e where r.commit_id == e.Max(x => x.commit_id)
+                    only_folders.HasValue, q => q.Where(e => e.File.is_directory == only_folders.Value))
+                group e by e.file_id into file_revisions
+                from r in file_revisions where r.commit_id == file_revisions.Max(x => x.commit_id)
                 select r,
                 skip_removed, q => q.SkipRemoved()
             ).ToList();
@@ -114,21 +112,20 @@ namespace prirovik.repository {
         /// included.
         /// </summary>
         public List<FileRevision> AllNested(int branch_id, string directory, int commit_id = 0, bool skip_removed = false) {
-            var revision = new{branch_id, directory, commit_id};
             return ObjectUtils.If(
                 from e in (
                     from a in ObjectUtils.If(
                         from e in _context.BranchCommits
-                        where e.branch_id == revision.branch_id
+                        where e.branch_id == branch_id
                         select e,
-                        ! (revision.commit_id == 0), q => q.Where(e => e.commit_id <= revision.commit_id))
+                        commit_id != 0, q => q.Where(e => e.commit_id <= commit_id))
                     join r in (
                         from e in _context.FileRevisions
-                        where e.File.path.StartsWith(revision.directory)
+                        where e.File.path.StartsWith(directory)
                         select e) on a.commit_id equals r.commit_id
                     select r)
-                group e by e.file_id into e
-                from r in e where r.commit_id == e.Max(x => x.commit_id)
+                group e by e.file_id into file_revisions
+                from r in file_revisions where r.commit_id == file_revisions.Max(x => x.commit_id)
                 select r,
                 skip_removed, q => q.SkipRemoved()
             ).ToList();
@@ -139,17 +136,16 @@ namespace prirovik.repository {
         /// revision on the branch up to commit_id.
         /// </summary>
         public bool Exists(int branch_id, string path, int commit_id = 0) {
-            var revision = new{branch_id, path, commit_id};
             var latest = (
                     from e in (
                         from a in ObjectUtils.If(
                             from e in _context.BranchCommits
-                            where e.branch_id == revision.branch_id
+                            where e.branch_id == branch_id
                             select e,
-                            ! (revision.commit_id == 0), q => q.Where(e => e.commit_id <= revision.commit_id))
+                            commit_id != 0, q => q.Where(e => e.commit_id <= commit_id))
                         join r in _context.FileRevisions on a.commit_id equals r.commit_id
                         select r)
-                    where e.File.path == revision.path
+                    where e.File.path == path
                     orderby e.commit_id descending
                     select e
                 ).FirstOrDefault();
