@@ -164,7 +164,7 @@ namespace prirovik
             if ( s.Path != null )
                 s.Path = s.Path.EnsureFolder();
 
-            _state.CopyFolder( ( Source )source, path.EnsureFolder() );
+            _state.CopyFolder( s, path.EnsureFolder() );
         }
 
         public void CopyFolderTo( ISource source, string folder )
@@ -217,18 +217,18 @@ namespace prirovik
             _db.Branch.Lock( _branch, _lock_timeout, _user.id );
 
             Commit commit = null;
-            bool unlockOld = true;
+            bool failed = true;
             try
             {
                 var created = finish();
                 if ( created != null )
                     commit = new Commit( created, _branch );
                 // Reached only if finish did not throw, which selects the unlock path below.
-                unlockOld = false;
+                failed = false;
             }
             finally
             {
-                if ( !unlockOld )
+                if ( !failed )
                 {
                     _db.Branch.Unlock( _branch );
                     _prirovik._reload();

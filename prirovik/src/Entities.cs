@@ -72,7 +72,7 @@ namespace prirovik {
             Date = revision.Commit.date;
             CommitId = revision.commit_id;
             UserName = revision.Commit.User.UserName;
-            ChangeType = (ChangeType)revision.type;
+            ChangeType = revision.Type;
         }
     }
     public static class BaseFileEntityFactory {
@@ -84,7 +84,7 @@ namespace prirovik {
             if (revision.File.is_directory)
                 return new Folder(revision);
             else
-                return new global::prirovik.File(revision);
+                return new File(revision);
         }
     }
 
@@ -123,7 +123,7 @@ namespace prirovik {
         /// null, reading revision.id throws while a missing Blob becomes null.
         /// </summary>
         public Info GetInfo(Repository db) {
-            prirovik.model.FileRevision revision = null;
+            FileRevision revision = null;
             if (File == null)
                 revision = db.Revision.GetOptimized(db.Branch.Get(BranchID), Path, CommitID);
             return new Info() {

@@ -13,7 +13,7 @@ namespace prirovik {
         /// <summary>
         /// Empty strings are rejected with ArgumentNullException as well, not ArgumentException.
         /// </summary>
-        public static void ThrowIfNullOrEmptry(this string argument, string name) {
+        public static void ThrowIfNullOrEmpty(this string argument, string name) {
             if (string.IsNullOrEmpty(argument)) {
                 throw new ArgumentNullException(name);
             }

@@ -13,13 +13,13 @@ namespace prirovik.model
         private string _message;
         private System.DateTime _date;
         private prirovik.model.User _user;
-        private ICollection<FileRevision> _revision;
+        private ICollection<FileRevision> _file_revisions;
 
         public Commit()
         {
             // Starts with an empty set so that revisions can be added before the entity is saved,
             // without a null check.
-            this._revision = new HashSet<FileRevision>();
+            this._file_revisions = new HashSet<FileRevision>();
         }
 
     
@@ -59,8 +59,8 @@ namespace prirovik.model
         /// </summary>
         public virtual ICollection<prirovik.model.FileRevision> FileRevisions 
         {
-            get {return this._revision;}
-            set {this._revision=value;}
+            get {return this._file_revisions;}
+            set {this._file_revisions=value;}
         }
     
     }

@@ -90,9 +90,9 @@ namespace prirovik.repository {
         /// either way, so its lock fields are the database's: this lock, or the one in force.
         /// </summary>
         public void Lock(Branch branch, int lock_timeout, int user_id) {
-            int d = _context.LockBranch(branch.id, user_id, lock_timeout);
+            int result = _context.LockBranch(branch.id, user_id, lock_timeout);
             _context.Entry(branch).Reload();
-            if (d <= 0)
+            if (result <= 0)
                 throw new BranchLockedException(branch.lock_release_date.Value, branch.lock_user_id.Value);
         }
         /// <summary>
@@ -183,7 +183,7 @@ namespace prirovik.repository {
                 .OrderByDescending(e => e.id)
                 .If(start != 0, e => e.Skip(start))
                 .If(max_count != 0, e => e.Take(max_count))
-                .ToList<Commit>();
+                .ToList();
         }
     }
 }
