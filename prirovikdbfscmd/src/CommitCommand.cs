@@ -139,7 +139,7 @@ namespace prirovik.dbfscmd
 
             Stopwatch sw = null;
             if (_time)
-                sw = System.Diagnostics.Stopwatch.StartNew();
+                sw = Stopwatch.StartNew();
 
             PRIROVIK prirovik = Program.GetPRIROVIK();
 

@@ -89,7 +89,7 @@ namespace prirovik.dbfscmd
         {
             foreach(var folder in folders)
             {
-                Console.WriteLine(String.Format("{0}\t\t\t{1}\t\t\t{2}", folder.Path, folder.Date, folder.UserName));
+                Console.WriteLine("{0}\t\t\t{1}\t\t\t{2}", folder.Path, folder.Date, folder.UserName);
 
             }
         }
