@@ -100,7 +100,7 @@ namespace prirovik.utils
 			}
 			catch
 			{
-				return (uint)0;
+				return 0;
 			}
 		}
 
