@@ -255,7 +255,7 @@ namespace prirovik
                 if ( o.astream != null )
                 {
                     var blob = upload( o.revision.File.path, o.astream,
-                                       o.previous_blob._( e => e.sha1 ) );
+                                       o.previous_blob.Maybe( e => e.sha1 ) );
 
                     // previous revision and new revision have identical content? skip..
                     if ( blob == null )

@@ -130,7 +130,7 @@ namespace prirovik {
                 RevisionID = File != null ? File.RevisionID : revision.id,
                 Blob = File != null ?
                     db.Blob.TryGet(File.BlobID) :
-                    revision._(e => e.Blob)
+                    revision.Maybe(e => e.Blob)
             };
         }
 

@@ -22,7 +22,7 @@ namespace prirovik {
         /// <summary>
         /// Returns '@null' if 'self' is null, otherwise the result of 'fn' applied to 'self'.
         /// </summary>
-        public static R _<T, R>(this T self, Func<T, R> fn, R @null = default(R)) {
+        public static R Maybe<T, R>(this T self, Func<T, R> fn, R @null = default(R)) {
             if (self == null)
                 return @null;
             return fn(self);

@@ -17,7 +17,7 @@ namespace prirovik.repository {
             // The head is served from the Latest table instead of scanning commit history. Passing
             // the head's own id takes the same path as passing 0.
             if (commit_id == 0 || branch.latest_commit_id == commit_id)
-                return Repository.Latest.TryGet(branch.id, path, false)._(e => e.FileRevision);
+                return Repository.Latest.TryGet(branch.id, path, false).Maybe(e => e.FileRevision);
             else
                 return TryGet(branch.id, path, commit_id);
         }
